@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 
 namespace EvneMex.Tests {
     static class Apoio {
@@ -31,10 +30,6 @@ namespace EvneMex.Tests {
                 File.Copy(f, novo);
             }
             return destino;
-        }
-
-        public static string Hash(string arquivo) {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(arquivo)));
         }
     }
 }

@@ -40,7 +40,7 @@ namespace EvneMex.Tests {
             Servir();
             Assert.True(await Atualizar());
             foreach (string f in new[] { "leiame.txt", "options.txt", "mods de teste/a b.txt", "bin/client.exe" })
-                Assert.Equal(Apoio.Hash(Path.Combine(servida, f)), Apoio.Hash(NoCliente(f)));
+                Assert.Equal(Servidor.Hash(Path.Combine(servida, f)), Servidor.Hash(NoCliente(f)));
             Assert.Equal("2026.12.13-0001", File.ReadAllText(NoCliente(".launcher-versao")));
             Assert.Contains("Baixando 4 arquivo(s) (0 MB)...", ditos);
 

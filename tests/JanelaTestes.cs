@@ -50,7 +50,7 @@ namespace EvneMex.Tests {
             for (int i = 0; i < 600 && !File.Exists(iniciado); i++) Thread.Sleep(200);
             servidor.Parar();
 
-            Assert.Equal(Apoio.Hash(novo), Apoio.Hash(exe));
+            Assert.Equal(Servidor.Hash(novo), Servidor.Hash(exe));
             Assert.True(File.Exists(exe + ".old"));
             Assert.True(File.Exists(Path.Combine(dados, "Client", "leiame.txt")));
             Assert.Equal("Cliente iniciado em " + Path.Combine(dados, "Client"), File.ReadAllText(iniciado).Trim());

@@ -38,7 +38,7 @@ namespace EvneMex.Stubs {
             ouvinte.Prefixes.Add(raiz);
         }
 
-        static string Hash(string arquivo) {
+        public static string Hash(string arquivo) {
             using (var sha = SHA256.Create())
                 return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(arquivo))).Replace("-", "").ToLowerInvariant();
         }
