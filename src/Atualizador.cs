@@ -291,7 +291,7 @@ namespace EvneMex {
                     // Returns before GravarVersao, so the restarted launcher checks the same
                     // manifest again.
                     if (await AtualizarLauncherAsync(uriManifesto, ct)) { PrecisaReiniciar = true; return true; }
-                } catch (OperationCanceledException) { throw; }
+                } catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception e) { Log.Escrever("Auto-atualizacao do launcher falhou (seguindo sem ela): " + e.Message); }
             }
 
@@ -365,6 +365,7 @@ namespace EvneMex {
 
             for (int tentativa = 1; ; tentativa++) {
                 long contadoNestaTentativa = 0;
+                bool substituindo = false;
                 try {
                     string hash;
                     using (var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct)) {
@@ -378,9 +379,9 @@ namespace EvneMex {
                                 sha.TransformBlock(buf, 0, n, null, 0);
                                 await saida.WriteAsync(buf, 0, n, ct);
                                 contadoNestaTentativa += n;
+                                Interlocked.Add(ref bytesFeitos, n);
                                 if (contadoNestaTentativa > f.Tamanho)
                                     throw new InvalidDataException("arquivo maior que o declarado: " + f.Caminho);
-                                Interlocked.Add(ref bytesFeitos, n);
                                 // True when this read crossed a 1 MiB boundary. Example: going
                                 // from 1,040,000 to 1,105,536 bytes gives 56,960, which is below
                                 // 65,536, so progress is reported.
@@ -394,11 +395,12 @@ namespace EvneMex {
                         throw new InvalidDataException("hash diferente em " + f.Caminho);
 
                     // Confirmado: substitui
+                    substituindo = true;
                     if (File.Exists(destino)) File.Delete(destino);
                     File.Move(tmp, destino);
                     Registrar(f.Caminho, hash);       // conferido: nao precisa recalcular nas proximas aberturas
                     return;
-                } catch (OperationCanceledException) {
+                } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
                     TentarApagar(tmp);
                     throw;
                 } catch (Exception e) {
@@ -409,7 +411,7 @@ namespace EvneMex {
                     Log.Escrever($"Falha ({tentativa}/{Tentativas}) em {f.Caminho}: {e.Message}");
 
                     // Trava do Minecraft/antivirus: nao adianta repetir igual
-                    if (e is UnauthorizedAccessException || (e is IOException && File.Exists(destino) && !(e is InvalidDataException)))
+                    if (e is UnauthorizedAccessException || (e is IOException && substituindo && File.Exists(destino) && !(e is InvalidDataException)))
                         throw new IOException("Nao consegui gravar " + f.Caminho + ". Feche o jogo e tente de novo.", e);
 
                     if (tentativa >= Tentativas)

@@ -52,6 +52,7 @@ namespace EvneMex.Tests {
             File.WriteAllText(NoCliente("options.txt"), "volume=10\n");
             File.WriteAllText(Path.Combine(servida, "leiame.txt"), "leiame novo\n");
             Servir("2026.12.14-0001");
+            servidor.Cortar = 1;   // a conexao cai no meio do leiame.txt que ja existe: tenta de novo, nao culpa o jogo
             ditos.Clear();
             Assert.True(await Atualizar());
             Assert.Contains(ditos, s => s.StartsWith("Baixando 1 arquivo(s)"));

@@ -18,6 +18,7 @@ namespace EvneMex.Stubs {
         readonly HttpListener ouvinte = new HttpListener();
         readonly string pasta, launcher;
         public byte[] Manifesto, Assinatura;
+        public int Cortar;   // quantas das proximas respostas de arquivo do cliente caem no meio (queda de conexao)
 
         public Servidor(string pasta, int porta, string versao, string launcher, params string[] seFaltar) {
             this.pasta = Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar);
@@ -71,17 +72,20 @@ namespace EvneMex.Stubs {
                 // a query (?t=...) fica de fora: AbsolutePath nao a inclui
                 string caminho = Uri.UnescapeDataString(c.Request.Url.AbsolutePath);
                 byte[] corpo = null;
+                bool cortar = false;
                 if (caminho == "/client/manifest.json") corpo = Manifesto;
                 else if (caminho == "/client/manifest.json.sig") corpo = Assinatura;
                 else if (caminho == "/launcher/EvneMex.exe" && launcher != null) corpo = File.ReadAllBytes(launcher);
                 else if (caminho.StartsWith("/client/")) {
                     string f = Path.GetFullPath(Path.Combine(pasta, caminho.Substring(8)));
                     if (f.StartsWith(pasta + Path.DirectorySeparatorChar) && File.Exists(f)) corpo = File.ReadAllBytes(f);
+                    cortar = corpo != null && Cortar > 0 && Interlocked.Decrement(ref Cortar) >= 0;
                 }
                 c.Response.StatusCode = corpo == null ? 404 : 200;
                 if (corpo != null) {
                     c.Response.ContentLength64 = corpo.Length;
-                    c.Response.OutputStream.Write(corpo, 0, corpo.Length);
+                    c.Response.OutputStream.Write(corpo, 0, cortar ? corpo.Length / 2 : corpo.Length);
+                    if (cortar) { c.Response.Abort(); return; }
                 }
             } catch (Exception e) { Console.WriteLine(e.Message); }
             finally { c.Response.Close(); }
