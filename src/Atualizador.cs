@@ -104,7 +104,7 @@ namespace EvneMex {
                         && string.CompareOrdinal(nova, atual) < 0)
                         throw new InvalidDataException("O manifesto (" + nova + ") e mais antigo que o ja instalado (" + atual + "). Recusado por seguranca.");
                 }
-            } catch (IOException e) when (!(e is InvalidDataException)) { }
+            } catch (IOException) { }
         }
 
         void GravarVersao(string versao) {
@@ -411,7 +411,7 @@ namespace EvneMex {
                     Log.Escrever($"Falha ({tentativa}/{Tentativas}) em {f.Caminho}: {e.Message}");
 
                     // Trava do Minecraft/antivirus: nao adianta repetir igual
-                    if (e is UnauthorizedAccessException || (e is IOException && substituindo && File.Exists(destino) && !(e is InvalidDataException)))
+                    if (e is UnauthorizedAccessException || (e is IOException && substituindo && File.Exists(destino)))
                         throw new IOException("Nao consegui gravar " + f.Caminho + ". Feche o jogo e tente de novo.", e);
 
                     if (tentativa >= Tentativas)
