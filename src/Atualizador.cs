@@ -120,7 +120,7 @@ namespace EvneMex {
             if (!Uri.TryCreate(url, UriKind.Absolute, out u)) throw new InvalidDataException("URL invalida: " + url);
             // Plain HTTP is accepted only for loopback hosts.
             if (u.Scheme != Uri.UriSchemeHttps && !(u.Scheme == Uri.UriSchemeHttp && u.IsLoopback))
-                throw new System.InvalidOperationException("Por seguranca so e permitido HTTPS: " + url);
+                throw new InvalidOperationException("Por seguranca so e permitido HTTPS: " + url);
             return u;
         }
 
