@@ -55,7 +55,7 @@ namespace EvneMex {
             // os eventos vem de threads do pool
             atualizador.Status += s => BeginInvoke((Action)(() => status.Text = s));
             atualizador.Progresso += (feitos, total, arquivos, arquivosTotal) =>
-                BeginInvoke((Action)(() => barra.Value = total > 0 ? (int)(feitos * 1000 / total) : 0));
+                BeginInvoke((Action)(() => barra.Value = total > 0 ? (int)(feitos * barra.Maximum / total) : 0));
             try {
                 execucao = atualizador.Executar(cancelar.Token);
                 await execucao;
