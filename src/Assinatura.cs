@@ -14,8 +14,7 @@ namespace EvneMex
         static List<RSAParameters> Chaves()
         {
             var lista = new List<RSAParameters>();
-            Assembly asm = Assembly.GetExecutingAssembly();
-            using (Stream s = asm.GetManifestResourceStream("chaves.txt"))
+            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("chaves.txt"))
             {
                 // A missing resource gives no keys, and Verificar then rejects every signature.
                 if (s == null) return lista;
